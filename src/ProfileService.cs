@@ -137,11 +137,116 @@ internal static class ProfileService
             throw new InvalidDataException($"Ein {manifest.Edition}-Paket kann mit IconChanger 2026 {CurrentEdition} nicht geladen werden.");
     }
 
-    private static string NormalizeIconPath(string value)
+    internal static string NormalizeIconPath(string value)
     {
         var marker = value.LastIndexOf(',');
         // Drops a trailing icon index and quotes: "\"C:\a.ico\",0" becomes C:\a.ico. A comma at
         // position 0 or 1 is kept.
         return marker > 1 ? value[..marker].Trim('"') : value.Trim('"');
     }
+}
+
+/// <summary>
+/// One assignment of a profile package. The import grid shows it by its name.
+/// </summary>
+public sealed record ProfileEntry(string Id, string Kind, string Name, string Locator, string IconFile, string Sha256, string? TargetPath, string? AppUserModelId)
+{
+    public override string ToString() => Name;
+}
+
+internal sealed record ProfileManifest(int FormatVersion, string Product, string Edition, int EditionRank, string Name, string Description, DateTime CreatedUtc, List<ProfileEntry> Assignments);
+
+/// <summary>
+/// One row of the import preview.
+/// </summary>
+public class ProfileImportItem
+{
+    public required ProfileEntry Entry { get; init; }
+    public required string IconPath { get; init; }
+    public IconTarget? Target { get; init; }
+    public Start11Item? Start11Target { get; init; }
+    public NexusDockItem? NexusTarget { get; init; }
+    public string? ShortcutPath { get; init; }
+    public required string Group { get; init; }
+    public bool IsSelected { get; set; }
+    public string Status { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// An icon that the program assigned, with what a profile needs to find its target again.
+/// </summary>
+internal sealed record ProfileCatalogEntry(string Id, string Kind, string Name, string Locator, string IconPath, string? TargetPath, string? AppUserModelId);
+
+/// <summary>
+/// The store of assigned icons, one entry per id, and the list that the profile builder fills
+/// while its switch is on.
+/// </summary>
+internal static class ProfileCatalog
+{
+    private static readonly List<ProfileCatalogEntry> Builder = [];
+
+    public static string Root => Path.Combine(AppPaths.Root, "Profiles");
+    private static string StorePath => Path.Combine(Root, "assignments.json");
+
+    /// <summary>
+    /// Shortcuts keep their path with the user's folders as variables; taskbar shortcuts also
+    /// keep their target path and AppUserModel id, by which another machine finds them.
+    /// </summary>
+    public static void Record(IconTarget target, string iconPath, bool builder = false)
+    {
+        var (targetPath, appUserModelId) = target.Kind == IconTargetKind.TaskbarShortcut ? TaskbarShortcutService.ReadLink(target.Path) : (null, null);
+        var locator = target.Kind is IconTargetKind.Shortcut or IconTargetKind.TaskbarShortcut ? Collapse(target.Path) : target.Path;
+        Record(new ProfileCatalogEntry(target.Id, target.Kind.ToString(), target.Name, locator, iconPath, targetPath, appUserModelId), builder);
+    }
+
+    public static void Record(Start11Item item, string iconPath, bool builder = false) =>
+        Record(new ProfileCatalogEntry(item.Id, "Start11", item.Name, item.TileKey, iconPath, item.Target, null), builder);
+
+    public static void Record(NexusDockItem item, string iconPath, bool builder = false) =>
+        Record(new ProfileCatalogEntry(item.Id, "Nexus", item.Name, item.RegistrySubKey, iconPath, null, null), builder);
+
+    public static List<ProfileCatalogEntry> All() => JsonFile.Load<List<ProfileCatalogEntry>>(StorePath) ?? [];
+
+    public static List<ProfileCatalogEntry> BuilderAll() => [.. Builder];
+
+    public static void Remove(string id)
+    {
+        var entries = All();
+        if (entries.RemoveAll(x => x.Id == id) > 0) JsonFile.Save(StorePath, entries);
+    }
+
+    public static string Expand(string locator) => Environment.ExpandEnvironmentVariables(locator);
+
+    private static void Record(ProfileCatalogEntry entry, bool builder)
+    {
+        var entries = builder ? Builder : All();
+        entries.RemoveAll(x => x.Id == entry.Id);
+        entries.Add(entry);
+        if (!builder) JsonFile.Save(StorePath, entries);
+    }
+
+    private static string Collapse(string path)
+    {
+        foreach (var variable in new[] { "APPDATA", "LOCALAPPDATA", "USERPROFILE" })
+        {
+            var folder = Environment.GetEnvironmentVariable(variable);
+            if (!string.IsNullOrEmpty(folder) && path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                return $"%{variable}%{path[folder.Length..]}";
+        }
+        return path;
+    }
+}
+
+/// <summary>
+/// The icons assigned to targets; the same records as ProfileCatalog.
+/// </summary>
+internal static class AssignmentStore
+{
+    public static void Record(IconTarget target, string iconPath) => ProfileCatalog.Record(target, iconPath);
+
+    public static string? GetIconPath(IconTarget target) => ProfileCatalog.All().FirstOrDefault(x => x.Id == target.Id)?.IconPath;
+
+    public static void Remove(IconTarget target) => ProfileCatalog.Remove(target.Id);
+
+    public static bool Contains(IconTarget target) => GetIconPath(target) is not null;
 }
