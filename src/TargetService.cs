@@ -181,11 +181,7 @@ internal static class TargetService
 
     public static void SetFileTypeIcon(string extension, string icon) => WriteDefault(Registry.CurrentUser, FileTypeIconKey(extension), icon + ",0");
 
-    public static void ResetFileTypeIcon(string extension)
-    {
-        Registry.CurrentUser.DeleteSubKeyTree(FileTypeIconKey(extension), false);
-        ShellService.RefreshIcons();
-    }
+    public static void ResetFileTypeIcon(string extension) => Registry.CurrentUser.DeleteSubKeyTree(FileTypeIconKey(extension), false);
 
     private static string DesktopIni(string folder) => System.IO.Path.Combine(folder, "desktop.ini");
 
