@@ -94,8 +94,8 @@ internal static class TargetService
         if (Directory.Exists(TaskbarShortcutService.PinnedFolder))
             targets.AddRange(Directory.EnumerateFiles(TaskbarShortcutService.PinnedFolder, "*.lnk").Order(StringComparer.CurrentCultureIgnoreCase).Select(path => new IconTarget
             {
-                Id = "taskbar:" + System.IO.Path.GetFileName(path), Kind = IconTargetKind.TaskbarShortcut,
-                GermanName = System.IO.Path.GetFileNameWithoutExtension(path), EnglishName = System.IO.Path.GetFileNameWithoutExtension(path), Path = path
+                Id = "taskbar:" + Path.GetFileName(path), Kind = IconTargetKind.TaskbarShortcut,
+                GermanName = Path.GetFileNameWithoutExtension(path), EnglishName = Path.GetFileNameWithoutExtension(path), Path = path
             }));
         return targets;
     }
@@ -170,8 +170,12 @@ internal static class TargetService
     /// </summary>
     public static void ResetDriveIcon(string drive, string defaultIcon)
     {
-        if (defaultIcon.Length > 0) WriteDefault(Registry.LocalMachine, DriveIconKey(drive), defaultIcon);
-        else Registry.LocalMachine.DeleteSubKeyTree($@"{DriveIconsKey}\{DriveLetter(drive)}", false);
+        if (defaultIcon.Length > 0)
+        {
+            WriteDefault(Registry.LocalMachine, DriveIconKey(drive), defaultIcon);
+            return;
+        }
+        Registry.LocalMachine.DeleteSubKeyTree($@"{DriveIconsKey}\{DriveLetter(drive)}", false);
         ShellService.RefreshIcons();
     }
 
@@ -183,7 +187,7 @@ internal static class TargetService
 
     public static void ResetFileTypeIcon(string extension) => Registry.CurrentUser.DeleteSubKeyTree(FileTypeIconKey(extension), false);
 
-    private static string DesktopIni(string folder) => System.IO.Path.Combine(folder, "desktop.ini");
+    private static string DesktopIni(string folder) => Path.Combine(folder, "desktop.ini");
 
     private static string DriveLetter(string drive) => drive[..1].ToUpperInvariant();
 
