@@ -413,23 +413,22 @@ public partial class App : Application
             return;
         }
 
-        if (e.Args is ["--nexus-self-test", var testBase, var nexusRoot])
+        if (e.Args is ["--nexus-self-test", var nexusKeyPath, var nexusRoot])
         {
             try
             {
-                // testBase is a registry path under HKEY_CURRENT_USER, not a file path.
-                var nexusKeyPath = testBase;
+                // nexusKeyPath is a registry path under HKEY_CURRENT_USER, not a file path.
                 Directory.CreateDirectory(nexusRoot);
                 NexusService.UseTestDataRoot(Path.Combine(nexusRoot, "data"));
-                var originalPng = Path.Combine(nexusRoot, "original.ico");
-                var replacementPng = Path.Combine(nexusRoot, "replacement.ico");
+                var originalIcon = Path.Combine(nexusRoot, "original.ico");
+                var replacementIcon = Path.Combine(nexusRoot, "replacement.ico");
                 // One-byte placeholder files; the checks below compare only their paths.
-                File.WriteAllBytes(originalPng, [0]);
-                File.WriteAllBytes(replacementPng, [0]);
+                File.WriteAllBytes(originalIcon, [0]);
+                File.WriteAllBytes(replacementIcon, [0]);
                 using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(nexusKeyPath + "\\WorkShelf\\Docks\\Dock1\\Item1", true)!)
                 {
                     key.SetValue("Label", "Test entry");
-                    key.SetValue("IconPath", originalPng, Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("IconPath", originalIcon, Microsoft.Win32.RegistryValueKind.String);
                 }
                 var items = NexusService.LoadItems(nexusKeyPath);
                 if (items.Count != 1 || items[0].Name != "Test entry")
@@ -441,12 +440,12 @@ public partial class App : Application
                 // Apply again, then per-item Restore, so both restore routes start from a changed
                 // state.
                 var backup = NexusService.CreateFullBackup(nexusKeyPath) ?? throw new InvalidOperationException("Full backup was not created.");
-                NexusService.Apply(items[0], replacementPng);
-                var changed = string.Equals(ReadNexusIconPath(items[0]), replacementPng, StringComparison.Ordinal);
+                NexusService.Apply(items[0], replacementIcon);
+                var changed = string.Equals(ReadNexusIconPath(items[0]), replacementIcon, StringComparison.Ordinal);
                 NexusService.RestoreFullBackup(backup);
-                var fullBackupRestored = string.Equals(ReadNexusIconPath(items[0]), originalPng, StringComparison.Ordinal);
-                NexusService.Apply(items[0], replacementPng);
-                var itemRestored = NexusService.Restore(items[0]) && string.Equals(ReadNexusIconPath(items[0]), originalPng, StringComparison.Ordinal);
+                var fullBackupRestored = string.Equals(ReadNexusIconPath(items[0]), originalIcon, StringComparison.Ordinal);
+                NexusService.Apply(items[0], replacementIcon);
+                var itemRestored = NexusService.Restore(items[0]) && string.Equals(ReadNexusIconPath(items[0]), originalIcon, StringComparison.Ordinal);
                 // false makes the delete a no-op when the key is already gone.
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(nexusKeyPath, false);
                 Shutdown(changed && fullBackupRestored && itemRestored ? 0 : 1);
@@ -458,7 +457,7 @@ public partial class App : Application
                     Directory.CreateDirectory(nexusRoot);
                     File.WriteAllText(Path.Combine(nexusRoot, "nexus-self-test-error.txt"), ex.ToString());
                     // Also clears the test registry tree on failure, so a later run starts clean.
-                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(testBase, false);
+                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(nexusKeyPath, false);
                 }
                 catch
                 {
@@ -590,7 +589,7 @@ public partial class App : Application
                 var preview = ProfileService.Inspect(profilePath, targets, [], [], false);
                 // The exported profile must come back as exactly one entry, and that entry must be
                 // preselected.
-                Shutdown(preview.Item2.Count == 1 && preview.Item2[0].IsSelected ? 0 : 1);
+                Shutdown(preview.Items.Count == 1 && preview.Items[0].IsSelected ? 0 : 1);
             }
             catch
             {
