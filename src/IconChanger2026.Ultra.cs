@@ -66,8 +66,8 @@ namespace IconChanger2026
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
-        private void Notify([CallerMemberName] string? p = null) =>
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+        private void Notify([CallerMemberName] string? propertyName = null) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     internal sealed record Start11SavedValue(string TileKey, bool Existed, string Value, DateTime SavedUtc);

@@ -6,7 +6,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MediaColor = System.Windows.Media.Color;
-using MediaInt32Rect = System.Windows.Int32Rect;
 
 namespace IconChanger2026;
 
@@ -41,9 +40,9 @@ internal static class ShellService
     /// <summary>
     /// Zero selects the large icon size.
     /// </summary>
-    private const uint Large = 0x000000000;
-    private const uint UseFileAttributes = 0x000000010;
-    private const uint NormalFile = 0x000000080;
+    private const uint Large = 0x00000000;
+    private const uint UseFileAttributes = 0x00000010;
+    private const uint NormalFile = 0x00000080;
 
     public static ImageSource? GetShellIcon(string path, bool useFileAttributes = false)
     {
@@ -92,7 +91,7 @@ internal static class ShellService
         if (handle == IntPtr.Zero) return null;
         try
         {
-            var source = Imaging.CreateBitmapSourceFromHIcon(handle, MediaInt32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            var source = Imaging.CreateBitmapSourceFromHIcon(handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             source.Freeze();
             return source;
         }
