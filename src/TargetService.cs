@@ -185,7 +185,11 @@ internal static class TargetService
 
     public static void SetFileTypeIcon(string extension, string icon) => WriteDefault(Registry.CurrentUser, FileTypeIconKey(extension), icon + ",0");
 
-    public static void ResetFileTypeIcon(string extension) => Registry.CurrentUser.DeleteSubKeyTree(FileTypeIconKey(extension), false);
+    public static void ResetFileTypeIcon(string extension)
+    {
+        Registry.CurrentUser.DeleteSubKeyTree(FileTypeIconKey(extension), false);
+        ShellService.RefreshIcons();
+    }
 
     private static string DesktopIni(string folder) => Path.Combine(folder, "desktop.ini");
 
